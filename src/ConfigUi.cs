@@ -78,10 +78,11 @@ namespace SpiritValeCooldownManager
                 SetVisible(false);
                 return;
             }
+            // Loaded while hidden too, so the next character's panel opens at its own position.
+            LoadWindowPosition();
             if (_visible)
             {
                 EnsureBuilt();
-                LoadWindowPosition();
                 RefreshAll();
             }
         }

@@ -335,15 +335,23 @@ namespace UnityEngine
 
         public static bool GetMouseButtonDown(int button) => Buttons[button] && !ButtonsBefore[button];
 
+        /// <summary>Holds or releases a key; a released key goes down anew when held again.</summary>
         public static void SetKey(KeyCode key, bool held)
         {
             if (held)
+            {
                 Held.Add(key);
-            else
-                Held.Remove(key);
+                return;
+            }
+            Held.Remove(key);
+            HeldBefore.Remove(key);
         }
 
-        public static void SetMouseButton(int button, bool held) => Buttons[button] = held;
+        public static void SetMouseButton(int button, bool held)
+        {
+            Buttons[button] = held;
+            ButtonsBefore[button] &= held;
+        }
 
         public static void EndFrame()
         {
