@@ -27,12 +27,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -40,18 +38,13 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
+        /// <summary>Loading order is the host's to give here.</summary>
+        public BepInDependency(string guid, DependencyFlags flags)
         {
-            DependencyGUID = guid;
-            Flags = flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 }
 
@@ -77,8 +70,6 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         internal ConfigFile File;
-        internal string Section;
-        internal string Key;
         internal string Description;
 
         public abstract string GetSerializedValue();
@@ -155,7 +146,7 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(id, out var existing))
                 return (ConfigEntry<T>)existing;
             var value = _stored.TryGetValue(id, out var text) ? FromText(text, defaultValue) : defaultValue;
-            var entry = new ConfigEntry<T>(value) { File = this, Section = section, Key = key, Description = description };
+            var entry = new ConfigEntry<T>(value) { File = this, Description = description };
             _entries[id] = entry;
             Remember(id, null);
             Save();

@@ -13,13 +13,11 @@ namespace TMPro
 
     public enum FontStyles
     {
-        Normal = 0,
         Bold = 1
     }
 
     public enum TextOverflowModes
     {
-        Overflow = 0,
         Ellipsis = 1
     }
 

@@ -10,10 +10,8 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 61
     }
 
@@ -368,9 +366,7 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear = 1
     }
 
     public class Texture2D : Object
@@ -436,9 +432,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     public sealed class Canvas : Behaviour
@@ -503,21 +497,11 @@ namespace UnityEngine.EventSystems
 
     public enum EventTriggerType
     {
-        PointerEnter,
-        PointerExit,
-        PointerDown,
-        PointerUp,
-        PointerClick,
-        Drag,
-        Drop,
-        Scroll,
-        UpdateSelected,
-        Select,
-        Deselect,
-        Move,
-        InitializePotentialDrag,
-        BeginDrag,
-        EndDrag
+        PointerDown = 2,
+        PointerUp = 3,
+        Drag = 5,
+        BeginDrag = 13,
+        EndDrag = 14
     }
 
     public class EventTrigger : MonoBehaviour
@@ -548,27 +532,18 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Simple = 0,
+            Filled = 3
         }
 
         public enum FillMethod
         {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360
+            Radial360 = 4
         }
 
         public enum Origin360
         {
-            Bottom,
-            Right,
-            Top,
-            Left
+            Top = 2
         }
 
         public Sprite sprite { get; set; }
@@ -607,10 +582,7 @@ namespace UnityEngine.UI
     {
         public enum Direction
         {
-            LeftToRight,
-            RightToLeft,
-            BottomToTop,
-            TopToBottom
+            LeftToRight
         }
 
         public class SliderEvent : UnityEvent<float>
@@ -651,9 +623,7 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted,
-            Elastic,
-            Clamped
+            Clamped = 2
         }
 
         public RectTransform viewport { get; set; }
@@ -673,9 +643,7 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
-            ScaleWithScreenSize,
-            ConstantPhysicalSize
+            ScaleWithScreenSize = 1
         }
 
         public ScaleMode uiScaleMode { get; set; }
