@@ -2,20 +2,13 @@ using Xunit;
 
 public class BarTests
 {
-    private static void TrackFive(string character)
-    {
-        Game.SignIn(character);
-        for (int i = 0; i < 5; i++)
-        {
-            Game.Run($"learn 93{i} 20 S{i}", "key F3", $"click Row_93{i}/Toggle", "key F3");
-        }
-        Game.Run("key F3", "slide PerLineSlider/Track 2");
-    }
-
     [Fact]
     public void Bar_LaysOutSlotsInGridOrder_ForBothLayouts()
     {
-        TrackFive("bar-1");
+        Game.SignIn("bar-1");
+        Game.Run("learn 930 5 A", "learn 931 5 B", "learn 932 5 C", "learn 933 5 D", "learn 934 5 E", "key F3",
+            "click Row_930/Toggle", "click Row_931/Toggle", "click Row_932/Toggle", "click Row_933/Toggle",
+            "click Row_934/Toggle", "slide PerLineSlider/Track 2");
         var show = Game.Show();
         Assert.Contains("Bar/Slot_930 pos=(-35, 70)", show);
         Assert.Contains("Bar/Slot_931 pos=(35, 70)", show);
