@@ -9,7 +9,7 @@ public class McmTests
     public void HotkeyPage_RegisteredWithTheMenu_RemovedOnUnload_AbsentWithoutTheMenu()
     {
         Game.Run("signout");
-        Assert.Contains("menu page local.spiritvale.cooldownmanager", Game.Show());
+        Assert.Contains("menu page " + Plugin.GUID, Game.Show());
         Assert.Contains("hotkey \"Toggle config panel\" = F3", Game.Show());
 
         var plugins = IL2CPPChainloader.Instance.Plugins;
