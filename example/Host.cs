@@ -11,6 +11,7 @@ using SpiritVale.ModConfig;
 using SpiritValeCooldownManager;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public sealed class Host
@@ -221,22 +222,49 @@ public sealed class Host
         return false;
     }
 
-    /// <summary>Mouse down on the object's centre, moved by delta over four frames, released.</summary>
+    /// <summary>
+    /// Mouse down on the object's centre, moved by delta over four frames, released. As the game's
+    /// event system does, the object's EventTrigger gets the pointer events before each frame.
+    /// </summary>
     private void Drag(RectTransform target, Vector3 delta)
     {
         var corners = new Vector3[4];
         target.GetWorldCorners(corners);
         var start = new Vector3((corners[0].x + corners[2].x) / 2f, (corners[0].y + corners[2].y) / 2f, 0f);
+        var trigger = target.GetComponent<EventTrigger>();
         Input.mousePosition = start;
         Input.SetMouseButton(0, true);
+        Send(trigger, EventTriggerType.PointerDown, start, start);
         Frame();
         for (int step = 1; step <= 4; step++)
         {
+            var last = Input.mousePosition;
             Input.mousePosition = start + new Vector3(delta.x * step / 4f, delta.y * step / 4f, 0f);
+            if (step == 1)
+            {
+                Send(trigger, EventTriggerType.BeginDrag, Input.mousePosition, last);
+            }
+            Send(trigger, EventTriggerType.Drag, Input.mousePosition, last);
             Frame();
         }
         Input.SetMouseButton(0, false);
+        Send(trigger, EventTriggerType.PointerUp, Input.mousePosition, Input.mousePosition);
+        Send(trigger, EventTriggerType.EndDrag, Input.mousePosition, Input.mousePosition);
         Frame();
+    }
+
+    /// <summary>Calls the trigger's entries for that event, with the pointer at position, moved from last.</summary>
+    private static void Send(EventTrigger trigger, EventTriggerType type, Vector3 position, Vector3 last)
+    {
+        var data = new PointerEventData
+        {
+            position = new Vector2(position.x, position.y),
+            delta = new Vector2(position.x - last.x, position.y - last.y)
+        };
+        foreach (var entry in trigger?.triggers.Where(e => e.eventID == type) ?? Enumerable.Empty<EventTrigger.Entry>())
+        {
+            entry.callback.Invoke(data);
+        }
     }
 
     /// <summary>The first active object whose path is, or ends with, path and that has a T.</summary>

@@ -883,19 +883,27 @@ namespace SpiritValeCooldownManager
 
         private static void OnWindowBeginDrag(BaseEventData? data)
         {
-            _dragging = true;
             var p = AsPointer(data);
-            if (p != null)
+            // A drag that PointerDown or the polling path has started keeps its last point.
+            if (p != null && !_dragging)
                 _dragLastScreen = p.position;
+            _dragging = true;
         }
 
+        /// <summary>
+        /// Moves by the distance from the last point that the polling path shares, so each
+        /// frame's movement is applied once, by whichever path sees it first.
+        /// </summary>
         private static void OnWindowDrag(BaseEventData? data)
         {
             var p = AsPointer(data);
             if (p == null || _windowRt == null)
                 return;
             _dragging = true;
-            ApplyScreenDelta(p.delta);
+            Vector3 pos = p.position;
+            Vector3 delta = pos - _dragLastScreen;
+            _dragLastScreen = pos;
+            ApplyScreenDelta(new Vector2(delta.x, delta.y));
         }
 
         private static void OnWindowEndDrag(BaseEventData? _)

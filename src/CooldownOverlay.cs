@@ -702,14 +702,19 @@ namespace SpiritValeCooldownManager
             {
                 return;
             }
-            _dragging = true;
             PointerEventData ped = AsPointer(data);
-            if (ped != null)
+            // A drag that PointerDown or the polling path has started keeps its last point.
+            if (ped != null && !_dragging)
             {
                 _dragLastScreen = ped.position;
             }
+            _dragging = true;
         }
 
+        /// <summary>
+        /// Moves by the distance from the last point that the polling path shares, so each
+        /// frame's movement is applied once, by whichever path sees it first.
+        /// </summary>
         private static void OnBarDrag(BaseEventData data)
         {
             if (!ConfigUi.Visible || _barRt == null)
@@ -724,7 +729,10 @@ namespace SpiritValeCooldownManager
             }
 
             _dragging = true;
-            ApplyBarDelta(ped.delta);
+            Vector3 pos = ped.position;
+            Vector3 delta = pos - _dragLastScreen;
+            _dragLastScreen = pos;
+            ApplyBarDelta(new Vector2(delta.x, delta.y));
         }
 
         private static void OnBarEndDrag(BaseEventData data)
