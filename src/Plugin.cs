@@ -134,14 +134,16 @@ namespace SpiritValeCooldownManager
         {
             try
             {
-                // Binding the old key also registers it in the config, so it stays in the file
-                // after migration.
+                // Binding the old key also registers it in the config; it is removed again below.
                 var old = Config.Bind(section, key, dest.Value);
                 // The seed is overwritten only when the old key held a different, user-set value.
                 if (!System.Collections.Generic.EqualityComparer<T>.Default.Equals(old.Value, dest.Value))
                 {
                     dest.Value = old.Value;
                 }
+                // Once read, the old key leaves the file, so it can't undo a later edit of the seed.
+                Config.Remove(old.Definition);
+                Config.Save();
             }
             catch
             {

@@ -67,8 +67,23 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
+    public sealed class ConfigDefinition
+    {
+        public ConfigDefinition(string section, string key)
+        {
+            Section = section;
+            Key = key;
+        }
+
+        public string Section { get; }
+
+        public string Key { get; }
+    }
+
     public abstract class ConfigEntryBase
     {
+        public ConfigDefinition Definition { get; internal set; }
+
         internal ConfigFile File;
         internal string Description;
 
@@ -146,11 +161,20 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(id, out var existing))
                 return (ConfigEntry<T>)existing;
             var value = _stored.TryGetValue(id, out var text) ? FromText(text, defaultValue) : defaultValue;
-            var entry = new ConfigEntry<T>(value) { File = this, Description = description };
+            var entry = new ConfigEntry<T>(value) { File = this, Description = description, Definition = new ConfigDefinition(section, key) };
             _entries[id] = entry;
             Remember(id, null);
             Save();
             return entry;
+        }
+
+        /// <summary>Drops the entry; the file loses it at the next save.</summary>
+        public bool Remove(ConfigDefinition definition)
+        {
+            var id = (definition.Section, definition.Key);
+            _order.Remove(id);
+            _stored.Remove(id);
+            return _entries.Remove(id);
         }
 
         private void Remember((string, string) id, string text)
@@ -160,7 +184,7 @@ namespace BepInEx.Configuration
             _stored[id] = text;
         }
 
-        internal void Save()
+        public void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             using var w = new StreamWriter(_path);

@@ -11,11 +11,11 @@ public class LoadTests
         Game.Run("signout");
         var cfg = File.ReadAllText(Game.CfgPath);
         Assert.True(cfg.IndexOf("[1.Hotkeys]") < cfg.IndexOf("ToggleUi = F3"));
-        // A user-set old key reaches its seed; an absent one binds to the seed and changes nothing.
+        // A user-set old key reaches its seed and leaves the file; an absent one changes nothing.
         Assert.Equal(64f, Plugin.LegacyIconSize.Value);
         Assert.Equal(-300f, Plugin.LegacyWindowPosX.Value);
         Assert.Equal(70f, Plugin.LegacyOverlayOpacity.Value);
-        Assert.Contains("[2.Overlay]", cfg);
+        Assert.DoesNotContain("[2.Overlay]", cfg);
 
         App.Player = new PlayerController { Id = "load-1" };
         new GameObject("TestCamera").AddComponent<CameraController>().Update();
