@@ -47,12 +47,11 @@ namespace SpiritValeCooldownManager
                 return;
             }
 
-            // This id must match the one passed to Unregister, and it equals Plugin.GUID.
             var page = ModConfigMenu.Register(
-                "local.spiritvale.cooldownmanager",
-                "SpiritVale Cooldown Manager",
+                Plugin.GUID,
+                Plugin.NAME,
                 "Configure Cooldown Manager hotkeys.",
-                "1.1.3");
+                Plugin.VERSION);
             page.AddHeader("HOTKEYS",
                 "Hold modifiers, press the main key last, then release. Changes save immediately.");
             page.BindHotkey(toggleUi, "Toggle config panel",
@@ -71,7 +70,7 @@ namespace SpiritValeCooldownManager
 
             try
             {
-                ModConfigMenu.Unregister("local.spiritvale.cooldownmanager");
+                ModConfigMenu.Unregister(Plugin.GUID);
                 _registered = false;
             }
             catch (Exception e)
