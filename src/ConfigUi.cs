@@ -577,8 +577,7 @@ namespace SpiritValeCooldownManager
 
             var learned = SkillSource.GetLearnedSkills();
             var tracked = Plugin.GetSelectedSkillIds();
-            // isTracked below is looked up in this set, which is built from the tracked ids.
-            var learnedIds = new HashSet<string>(tracked, StringComparer.OrdinalIgnoreCase);
+            var trackedIds = new HashSet<string>(tracked, StringComparer.OrdinalIgnoreCase);
             var order = new List<SkillInfo>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -621,7 +620,7 @@ namespace SpiritValeCooldownManager
             for (int i = 0; i < order.Count; i++)
             {
                 var info = order[i];
-                bool isTracked = learnedIds.Contains(info.Id);
+                bool isTracked = trackedIds.Contains(info.Id);
                 CreateSkillRow(info, isTracked, listW, y, rowH);
                 // Each row takes 36 units plus a 5-unit gap. After N rows y = -6 - 41N.
                 y -= rowH + 5f;
