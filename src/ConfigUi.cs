@@ -247,9 +247,8 @@ namespace SpiritValeCooldownManager
             // - 26 = -334 is still inside the panel bottom at -360.
             y = -308f;
 
-            float half = (fullW - 8f) * 0.5f;
-            Btn(bg.transform, "Refresh", "Refresh list", left, y, half, row, () => RefreshAll(), Accent);
-            Btn(bg.transform, "Close", "Close", left + half + 8f, y, half, row, () => SetVisible(false));
+            Btn(bg.transform, "Refresh", "Refresh list", left, y, halfW, row, () => RefreshAll(), Accent);
+            Btn(bg.transform, "Close", "Close", left + halfW + 8f, y, halfW, row, () => SetVisible(false));
 
             _statusLabel = Label(bg.transform, "Status", "", 11f, Muted, 0f, y - 26f, fullW, 16f, TextAlignmentOptions.Center);
             // The root is built while hidden if the window is not visible. SetVisible turns it on
@@ -614,14 +613,13 @@ namespace SpiritValeCooldownManager
             // Rows are 376 units wide, 8 units narrower than the 384-unit viewport, leaving a
             // 4-unit margin on each side.
             const float rowW = WindowW - 44f;
-            float listW = rowW;
             float rowH = 36f;
             float y = -6f;
             for (int i = 0; i < order.Count; i++)
             {
                 var info = order[i];
                 bool isTracked = trackedIds.Contains(info.Id);
-                CreateSkillRow(info, isTracked, listW, y, rowH);
+                CreateSkillRow(info, isTracked, rowW, y, rowH);
                 // Each row takes 36 units plus a 5-unit gap. After N rows y = -6 - 41N.
                 y -= rowH + 5f;
             }
@@ -629,7 +627,7 @@ namespace SpiritValeCooldownManager
             if (order.Count == 0)
             {
                 Label(_listContent, "Empty", "Enter the world to load learned skills", 13f, Muted,
-                    0f, -20f, listW, 24f, TextAlignmentOptions.Center);
+                    0f, -20f, rowW, 24f, TextAlignmentOptions.Center);
                 // An empty list gets a single placeholder line and a content height of 50.
                 y = -40f;
             }
