@@ -394,7 +394,7 @@ namespace SpiritValeCooldownManager
             float totalW = columns * size + (columns - 1) * gapX;
             float totalH = rows * size + (rows - 1) * gapY;
             // The extra 8 units in height pad the bar above and below the icons.
-            _barRt.sizeDelta = new Vector2(Mathf.Max(totalW, size * 1f), Mathf.Max(totalH, size * 1f) + 8f);
+            _barRt.sizeDelta = new Vector2(Mathf.Max(totalW, size), Mathf.Max(totalH, size) + 8f);
 
             // Positions are icon centres relative to the bar centre, starting at the top-left. For
             // example, 3 icons of 48 with a gap of 6 give totalW 156, so startX is -54.
@@ -673,8 +673,7 @@ namespace SpiritValeCooldownManager
             entry.eventID = type;
             // Il2Cpp UnityEvents need an Il2Cpp delegate. The managed Action is converted before
             // it is registered.
-            UnityEngine.Events.UnityAction<BaseEventData> wrapped = DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction<BaseEventData>>(handler);
-            entry.callback.AddListener(wrapped);
+            entry.callback.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction<BaseEventData>>(handler));
             trigger.triggers.Add(entry);
         }
 
