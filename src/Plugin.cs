@@ -137,7 +137,7 @@ namespace SpiritValeCooldownManager
                 // Binding the old key also registers it in the config; it is removed again below.
                 var old = Config.Bind(section, key, dest.Value);
                 // The seed is overwritten only when the old key held a different, user-set value.
-                if (!System.Collections.Generic.EqualityComparer<T>.Default.Equals(old.Value, dest.Value))
+                if (!EqualityComparer<T>.Default.Equals(old.Value, dest.Value))
                 {
                     dest.Value = old.Value;
                 }
